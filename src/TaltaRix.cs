@@ -81,6 +81,64 @@ namespace TaltaRix
             this.mUserAgentWHR = vUserAgent;
         }
 
+        public string RequestData(long vTimeOut, string vMethod, string vURL, bool Async, string vContentType, string mRefererWHR, byte[] vData)
+        {
+            string result;
+            try
+            {
+                this.req = (HttpWebRequest)WebRequest.Create(vURL);
+                this.req.Method = vMethod;
+                this.req.Timeout = checked((int)vTimeOut);
+                this.req.CookieContainer = this.tempCookies;
+                if (this.MyProxy != null)
+                {
+                    this.req.Proxy = this.MyProxy;
+                }
+                this.req.UserAgent = this.mUserAgentWHR;
+                this.req.Referer = mRefererWHR;
+                this.req.ContentType = vContentType;
+                if (vData != null && vData.Length > 0)
+                {
+                    using (Stream requestStream = this.req.GetRequestStream())
+                    {
+                        requestStream.Write(vData, 0, vData.Length);
+                    }
+                }
+                if (Async)
+                {
+                    // Timeout does not govern asynchronous calls, so the wait is bounded here.
+                    IAsyncResult asyncResult = this.req.BeginGetResponse(null, null);
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(checked((int)vTimeOut)))
+                    {
+                        this.req.Abort();
+                    }
+                    this.resp = (HttpWebResponse)this.req.EndGetResponse(asyncResult);
+                }
+                else
+                {
+                    this.resp = (HttpWebResponse)this.req.GetResponse();
+                }
+                using (Stream responseStream = this.resp.GetResponseStream())
+                {
+                    using (MemoryStream memoryStream = new MemoryStream())
+                    {
+                        responseStream.CopyTo(memoryStream);
+                        this.RespBytes = memoryStream.ToArray();
+                    }
+                }
+                this.RespBody = this.ResponseBody();
+                result = this.RespBody;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                result = "ERROR:" + ex2.ToString();
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
         public string GetResponseHeader(string vHName)
         {
             // The indexer returns null for an absent header, so this throws instead of returning

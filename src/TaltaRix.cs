@@ -126,7 +126,12 @@ namespace TaltaRix
                         this.RespBytes = memoryStream.ToArray();
                     }
                 }
-                this.RespBody = this.ResponseBody();
+                Encoding encoding = Encoding.UTF8;
+                if (Strings.InStr(this.resp.ContentType, "charset", CompareMethod.Text) > 0)
+                {
+                    encoding = Encoding.GetEncoding(this.resp.CharacterSet);
+                }
+                this.RespBody = encoding.GetString(this.RespBytes);
                 result = this.RespBody;
             }
             catch (Exception ex)
@@ -141,9 +146,8 @@ namespace TaltaRix
 
         public string GetResponseHeader(string vHName)
         {
-            // The indexer returns null for an absent header, so this throws instead of returning
-            // empty text; it also throws before any response exists.
-            return this.resp.Headers[vHName].ToString();
+            // An absent header gives empty text; this throws before any response exists.
+            return this.resp.Headers[vHName] ?? "";
         }
 
         public void SaveToFileWHR(string vFlNm)
@@ -153,8 +157,8 @@ namespace TaltaRix
 
         public string ResponseBody()
         {
-            // Always decoded as UTF-8, whatever charset the response declares.
-            return Encoding.UTF8.GetString(this.RespBytes);
+            // RequestData decoded it with the charset that the response declares, else as UTF-8.
+            return this.RespBody;
         }
 
         public string getAllResponseHeaders()

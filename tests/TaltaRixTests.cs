@@ -121,6 +121,7 @@ namespace TaltaRix.Tests
             }));
             Assert.Equal("yes", this.client.GetResponseHeader("X-Test"));
             Assert.Contains("X-Test: yes", this.client.getAllResponseHeaders());
+            Assert.Equal("", this.client.GetResponseHeader("X-Absent"));
         }
 
         [Fact]
@@ -132,6 +133,15 @@ namespace TaltaRix.Tests
             this.client.SaveToFileWHR(file);
             Assert.Equal(Encoding.UTF8.GetBytes("Grüße"), File.ReadAllBytes(file));
             File.Delete(file);
+            this.Get(Serve(context =>
+            {
+                context.Response.ContentType = "text/plain; charset=windows-1251";
+                byte[] body = Encoding.GetEncoding(1251).GetBytes("Привет");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                return "";
+            }));
+            this.client.Abort();
+            Assert.Equal("Привет", this.client.ResponseBody());
         }
 
         [Fact]

@@ -137,8 +137,7 @@ namespace TaltaRix
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                result = "ERROR:" + ex2.ToString();
+                result = "ERROR:" + ex.ToString();
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -184,8 +183,7 @@ namespace TaltaRix
                 // Sets and then clears the Visual Basic error state, so callers see no pending
                 // error afterwards.
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                result = "ERROR:" + ex2.ToString();
+                result = "ERROR:" + ex.ToString();
                 ProjectData.ClearProjectError();
             }
             return result;
